@@ -92,7 +92,7 @@ class GarbeVo
 
             try
             {
-                antwort = Abrufen(ADRESSE + Uri.EscapeDataString(code));
+                antwort = Abrufen((Environment.GetEnvironmentVariable("GARBEVO_ADRESSE") ?? ADRESSE) + Uri.EscapeDataString(code));
                 fehler = 0;
             }
             catch (WebException e)
