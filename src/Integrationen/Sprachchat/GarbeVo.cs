@@ -104,6 +104,7 @@ class GarbeVo
                     status = "Der Zugangscode fehlt oder ist unvollständig.";
                 else
                     status = "Der Server ist gerade nicht erreichbar.";
+                if (e.Response != null) e.Response.Close();   // gibt die Verbindung frei
                 fehler++;
             }
             catch (Exception e)
