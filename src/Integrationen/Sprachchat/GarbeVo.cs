@@ -256,7 +256,7 @@ class GarbeVo
         anfrage.UserAgent = "GarbeVo/1.0";
         anfrage.KeepAlive = true;        // eine offene Verbindung statt Neuaufbau je Abruf
 
-        using (var reaktion = (HttpWebResponse)anfrage.GetResponse())
+        using (var reaktion = anfrage.GetResponse())
         using (var strom = new StreamReader(reaktion.GetResponseStream(), Encoding.UTF8))
             return strom.ReadToEnd();
     }
